@@ -59,10 +59,9 @@ namespace Flupr
             // Cleared after the first idle, so the parameter file is read only once, after the
             // form and its controls exist.
             if (m_startup) {
+                m_startup = false;
                 StartUp();
             }
-
-            m_startup = false;
         }
 
         /* read parameters */
