@@ -14,6 +14,7 @@ namespace Flupr.Tests
         /* variables */
 
         private string m_account = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private string m_outfile;
         private List<string> m_messages = new List<string>();
 
         /* a new, empty account for each test */
@@ -22,6 +23,7 @@ namespace Flupr.Tests
         {
             Directory.CreateDirectory(Path.Combine(m_account, "sets"));
             Environment.SetEnvironmentVariable("FLICKR_ACCOUNT", m_account);
+            m_outfile = Path.Combine(m_account, "out.txt");
         }
 
         /* start Form1 with a parameter file as Program does, let act use it, return the output */
@@ -46,8 +48,7 @@ namespace Flupr.Tests
             if (error != null) {
                 throw error;
             }
-            string outfile = Path.Combine(m_account, "out.txt");
-            return File.Exists(outfile) ? File.ReadAllText(outfile) : "";
+            return File.Exists(m_outfile) ? File.ReadAllText(m_outfile) : "";
         }
 
         private void Show(string parameters, Action<Form1> act)
@@ -56,7 +57,7 @@ namespace Flupr.Tests
             System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
 
             form.m_infile = Path.Combine(m_account, "in.txt");
-            form.m_outfile = Path.Combine(m_account, "out.txt");
+            form.m_outfile = m_outfile;
             if (parameters != null) {
                 File.WriteAllText(form.m_infile, parameters);
             }
