@@ -68,7 +68,7 @@ namespace Flupr
 
         public void StartUp()
         {
-            StreamReader inputFile;
+            StreamReader inputFile = null;
             string line;
             int i;
 
@@ -117,13 +117,22 @@ namespace Flupr
 
                 inputFile.Close();
             } catch(Exception ex) {
+                if (inputFile != null) {
+                    inputFile.Close();
+                }
                 System.Windows.Forms.MessageBox.Show("System: " + ex.Message);
                 Application.Exit();
             }
 
             if (m_upfiles.Count > 0 && !string.IsNullOrEmpty(m_token)) {
-                Flickr newflickr = new Flickr(m_key, m_secret, m_token);
-                m_sets = newflickr.PhotosetsGetList();
+                try {
+                    Flickr newflickr = new Flickr(m_key, m_secret, m_token);
+                    m_sets = newflickr.PhotosetsGetList();
+                } catch (FlickrException ex) {
+                    System.Windows.Forms.MessageBox.Show("Flickr: " + ex.Message);
+                    Application.Exit();
+                    return;
+                }
                 albumcombo.Items.Add("direkt");
                 albumcombo.SelectedIndex = 0;
                 for (i = 0; i < m_sets.PhotosetCollection.Length; i++) {
@@ -248,12 +257,14 @@ namespace Flupr
                     uploadprogress.PerformStep();
                 }
 
-                // This is reached only if every upload succeeded; a FlickrException skips the
-                // count line.
+                // This is reached only if every upload succeeded; a FlickrException or a
+                // coordinate that is not a number skips the count line.
                 line = string.Format("uploads={0:D}", m_upfiles.Count);
                 AddLine(m_outfile, line);
             } catch (FlickrException ex) {
                 System.Windows.Forms.MessageBox.Show("Flickr: " + ex.Message);
+            } catch (FormatException ex) {
+                System.Windows.Forms.MessageBox.Show("System: " + ex.Message);
             }
 
             Application.Exit();

@@ -156,6 +156,10 @@ namespace Flupr.Tests
             Assert.StartsWith("Flickr: ", Assert.Single(m_messages));
 
             m_messages.Clear();
+            Assert.Equal("", Run("secret=s\ntoken=t\nupload=" + Seed("a.jpg", "jpeg") + "\n", form => { }));
+            Assert.Equal("Flickr: Invalid API Key", Assert.Single(m_messages));
+
+            m_messages.Clear();
             Assert.Equal("", Run("secret=s\n#gettoken\n", form => Find<Button>(form, "activate").PerformClick()));
             Assert.Equal("Flickr: Invalid API Key", Assert.Single(m_messages));
         }
