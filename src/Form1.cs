@@ -220,11 +220,10 @@ namespace Flupr
                     photosetid = m_sets.PhotosetCollection[m_albumidx-1].PhotosetId;
                 }
                 for (int i = 0; i < m_upfiles.Count; i++) {
-                    string temp = m_upfiles[i];
                     // Three fields are read as "latitude;longitude;path", for example
                     // "48.1;11.5;C:\a.jpg". Any other count treats the whole value as the path,
                     // with no location.
-                    string[] items = temp.Split(';');
+                    string[] items = m_upfiles[i].Split(';');
                     if (items.Length == 3) {
                         uploadlabel.Text = Path.GetFileName(items[2]);
                         string title = Path.GetFileNameWithoutExtension(items[2]);
