@@ -47,9 +47,7 @@ namespace Flupr
             m_startup = true;
             m_albumidx = 0;
 
-            EventHandler idle = new EventHandler(OnIdle);
-
-            System.Windows.Forms.Application.Idle += idle;
+            System.Windows.Forms.Application.Idle += new EventHandler(OnIdle);
         }
 
         /* handle idle time */
